@@ -38,7 +38,7 @@ public sealed class NfcApiUfr : INfcApi
     public NfcApiUfr()
     {
         _ufrUtil = new UfrUtil();
-        _monitoring = new BackgroundWorker();
+        _monitoring = new BackgroundWorker { WorkerSupportsCancellation = true };
         _monitoring.DoWork += monitoring_DoWork;
     }
 
@@ -49,7 +49,7 @@ public sealed class NfcApiUfr : INfcApi
 
     /// <summary>
     /// Lists every reader the uFCoder reader list knows. Each one is opened only to read its serial
-    /// and type and is closed again, so the returned devices are not left open.
+    /// and type and is closed again; a reader that was open before stays open.
     /// </summary>
     public List<NfcDevice> GetAllReaders()
     {
@@ -67,9 +67,8 @@ public sealed class NfcApiUfr : INfcApi
                 var openSuccessful = false;
 
                 var openRet = uFCoder.ReaderList_OpenByIndex(i, &h);
-                // A reader that is already open still counts as opened here, so it is closed at
-                // the end of this pass as well.
-                if (openRet == DL_STATUS.UFR_OK || openRet == DL_STATUS.UFR_DEVICE_ALREADY_OPENED)
+                // A reader that is already open is left open: it was not opened here.
+                if (openRet == DL_STATUS.UFR_OK)
                 {
                     openSuccessful = true;
                 }
@@ -163,8 +162,7 @@ public sealed class NfcApiUfr : INfcApi
                     }
                 }
 
-                // Closes by handle, so only this reader is affected. The stored Handle is
-                // therefore no longer open once this method returns.
+                // Closes by handle, so only this reader is affected.
                 if (openSuccessful)
                 {
                     Log.Debug("Close Reader after Opening");
@@ -381,8 +379,8 @@ public sealed class NfcApiUfr : INfcApi
         
         if (!_monitoring.IsBusy)
         {
-            // CancelAsync is only reached while the worker is idle, and the loop never reads
-            // CancellationPending, so _isPolling is what actually stops it.
+            // CancelAsync is only reached while the worker is idle, where it does nothing; the
+            // loop never reads CancellationPending, so _isPolling is what actually stops it.
             _monitoring.CancelAsync();
         }
 
@@ -547,7 +545,7 @@ public sealed class NfcApiUfr : INfcApi
     {
         try
         {
-            _ufrUtil.WriteWiFiTag();
+            _ufrUtil.WriteWiFiTag((NfcDeviceUfr) device, tag);
         }
         catch (NfcWritingException nfcWritingException)
         {

@@ -154,7 +154,7 @@ namespace DRARONIX.Util {
                     if (type[0] == 0x55)        // 0x55 == 85 == 'U' --> URL
                     {
 						NdefUriRecord urlRecord = new() {
-							Uri = Encoding.UTF8.GetString(payload, 0, (int)payload_length_out),
+							Payload = payload[..(int)payload_length_out],
 							Id = id
 						};
 						records.Add(urlRecord);
@@ -254,12 +254,12 @@ namespace DRARONIX.Util {
         #region Bytes Parsing
 
         /// <summary>
-        /// This returns the length of the first prefix code found anywhere in the string, not only
-        /// at its start. It returns 0 when none matches.
+        /// This returns the length of the first prefix code that the string starts with. It
+        /// returns 0 when none matches.
         /// </summary>
         internal static int GetUriIdentifierCode(String url) {
             foreach (String code in NdefUtil.UriIdentifierCodes) {
-                if (url.Contains(code)) {
+                if (url.StartsWith(code, System.StringComparison.Ordinal)) {
                     return code.Length;
                 }
             }
@@ -459,8 +459,8 @@ namespace DRARONIX.Util {
 			DL_STATUS status = uFCoder.BlockWrite_PKM(reader.Handle, buffer, 0x02, 0x60, authKey);
 			if (status != DL_STATUS.UFR_OK) {
 				Log.Error("Lock failed - error while writing the static lock bytes");
+				throw new NfcWritingException("Error while writing the static lock bytes: " + status.ToString());
 			}
-			// IsLocked is set even when the write failed. The failure is only logged.
 			tagToLock.IsLocked = true;
 			Log.Info("Lock successfull");
 		}
@@ -1233,11 +1233,25 @@ namespace DRARONIX.Util {
 
 		#region WLAN
 
-		public void WriteWiFiTag(){
+		/// <summary>
+		/// Write the Wi-Fi Easy Connect (DPP) URI of the tag's first record as the card's NDEF file
+		/// </summary>
+		/// <param name="reader">the reader</param>
+		/// <param name="tagToWrite">the tag to write</param>
+		public void WriteWiFiTag(NfcDeviceUfr reader, TagUfr tagToWrite){
 			byte[] linArray = new byte[256];
 			Array.Copy(new byte[] { 0x00, 0x00, 0xD1, 0x01, 0x7A, 0x55, 0x00 }, linArray, 7);
-			byte[] test = new byte[] { 0x44, 0x50, 0x50, 0x3A, 0x49, 0x3A, 0x53, 0x4E, 0x3D, 0x34, 0x37, 0x37, 0x34, 0x4C, 0x48, 0x32, 0x62, 0x34, 0x30, 0x34, 0x34, 0x3B, 0x4D, 0x3A, 0x30, 0x31, 0x30, 0x32, 0x30, 0x33, 0x30, 0x34, 0x30, 0x35, 0x30, 0x36, 0x3B, 0x20, 0x56, 0x3A, 0x32, 0x3B, 0x4B, 0x3A, 0x4D, 0x44, 0x6B, 0x77, 0x45, 0x77, 0x59, 0x48, 0x4B, 0x6F, 0x5A, 0x49, 0x7A, 0x6A, 0x30, 0x43, 0x41, 0x51, 0x59, 0x49, 0x4B, 0x6F, 0x5A, 0x49, 0x7A, 0x6A, 0x30, 0x44, 0x41, 0x51, 0x63, 0x44, 0x49, 0x67, 0x41, 0x44, 0x55, 0x52, 0x7A, 0x78, 0x6D, 0x74, 0x74, 0x5A, 0x6F, 0x49, 0x52, 0x49, 0x50, 0x57, 0x47, 0x6F, 0x51, 0x4D, 0x56, 0x30, 0x30, 0x58, 0x48, 0x57, 0x43, 0x41, 0x51, 0x49, 0x68, 0x58, 0x72, 0x75, 0x56, 0x57, 0x4F, 0x7A, 0x30, 0x4E, 0x6A, 0x6C, 0x6B, 0x49, 0x41, 0x3D, 0x3B, 0x3B };
+			byte[] test = Encoding.UTF8.GetBytes(GetPlaintextOfTypes(tagToWrite.NdefRecords[0]));
 			Array.Copy(test, 0, linArray, 7, test.Length);
+			// The same length bytes as in WriteDnaTag: the message and the record payload length.
+			linArray[1] = (byte)(test.Length + 5);
+			linArray[4] = (byte)(test.Length + 1);
+
+			UInt16 numOfBytes = 0;
+			DL_STATUS status = uFCoder.LinearWrite_PK(reader.Handle, linArray, 0, (ushort)(test.Length + 7), ref numOfBytes, 0x80, KeysFromStringToByteArray(DefaultMasterKey));
+			if (status != DL_STATUS.UFR_OK) {
+				throw new NfcWritingException("Error while writing WiFi tag " + status.ToString());
+			}
 		}
 
 		#endregion
