@@ -104,7 +104,7 @@ public static unsafe class uFCoder
 
     /// <summary>The reader opened last and still open, which calls without a handle act on.</summary>
     private static Reader? Current =>
-        Readers.FindAll(r => r.Open).OrderBy(r => r.OpenedAt).LastOrDefault();
+        Readers.FindAll(r => r.Open).MaxBy(r => r.OpenedAt);
 
     private static DL_STATUS Open(Reader? reader)
     {
