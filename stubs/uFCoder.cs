@@ -126,10 +126,11 @@ public static unsafe class uFCoder
         return status == DL_STATUS.UFR_OK && card.Ndef == null ? DL_STATUS.UNKNOWN_ERROR : status;
     }
 
-    private static DL_STATUS Append(Card card, Record record)
+    /// <summary>Adds the record to the card's NDEF message; 1 when it begins the message.</summary>
+    private static byte Append(Card card, Record record)
     {
         card.Ndef = [.. card.Ndef!, record];
-        return DL_STATUS.UFR_OK;
+        return (byte)(card.Ndef.Count == 1 ? 1 : 0);
     }
 
     // Reader list and connection
@@ -283,8 +284,8 @@ public static unsafe class uFCoder
         messageBegin = 0;
         var status = NdefOn(handle, out var card);
         if (status != DL_STATUS.UFR_OK) return status;
-        messageBegin = (byte)(card.Ndef!.Count == 0 ? 1 : 0);
-        return Append(card, new Record(tnf, type[..typeLength], id[..idLength], payload[..(int)payloadLength]));
+        messageBegin = Append(card, new Record(tnf, type[..typeLength], id[..idLength], payload[..(int)payloadLength]));
+        return DL_STATUS.UFR_OK;
     }
 
     public static DL_STATUS write_ndef_record_mirroring(UIntPtr handle, byte messageNr, byte* tnf, byte* type,
@@ -293,10 +294,10 @@ public static unsafe class uFCoder
     {
         var status = NdefOn(handle, out var card);
         if (status != DL_STATUS.UFR_OK) return status;
-        *messageBegin = (byte)(card.Ndef!.Count == 0 ? 1 : 0);
-        return Append(card, new Record(*tnf, new Span<byte>(type, *typeLength).ToArray(),
+        *messageBegin = Append(card, new Record(*tnf, new Span<byte>(type, *typeLength).ToArray(),
             new Span<byte>(id, *idLength).ToArray(), new Span<byte>(payload, (int)*payloadLength).ToArray(),
             mirrorUid == 1, mirrorCounter == 1, payloadMirrorPosition));
+        return DL_STATUS.UFR_OK;
     }
 
     public static DL_STATUS erase_all_ndef_records(UIntPtr handle, byte messageNr)
