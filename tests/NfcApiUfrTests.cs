@@ -137,15 +137,19 @@ public class NfcApiUfrTests : IDisposable
     [Fact]
     public void GetReadersFindsUsbAndNanoOnlineReadersAndMonitoringReopensTheNanoOnlineByPort()
     {
-        var port = SerialPort.GetPortNames()[0];
+        // The search goes through this machine's serial ports. Where it has none, the Nano Online
+        // is not found, and monitoring is given the port that a search would have remembered.
+        var port = SerialPort.GetPortNames().FirstOrDefault();
         Attach(null);
-        var online = Attach(DLOGIC_CARD_TYPE.DL_NTAG_213, NanoOnline, port);
+        var online = Attach(DLOGIC_CARD_TYPE.DL_NTAG_213, NanoOnline, port ?? "/dev/ttyUSB7");
 
         var found = _api.GetReaders(true);
 
-        Assert.Equal(["D-Logic uFR Nano", "D-Logic uFR Nano Online"], found.Select(d => d.ReaderName));
+        string[] expected = port == null ? ["D-Logic uFR Nano"] : ["D-Logic uFR Nano", "D-Logic uFR Nano Online"];
+        Assert.Equal(expected, found.Select(d => d.ReaderName));
         Assert.Equal(port, NfcApiUfr.UfrNanoOnlinePort);
         Assert.All(uFCoder.Readers, r => Assert.False(r.Open));
+        NfcApiUfr.UfrNanoOnlinePort = online.Port;
 
         // Opened once more by index, it would answer "already opened"; by its port it opens.
         online.Open = true;
