@@ -171,7 +171,8 @@ public class NfcApiUfrTests : IDisposable
             Type = Encoding.ASCII.GetBytes("application/json"),
             Payload = Encoding.UTF8.GetBytes("{\"a\":1}")
         };
-        card.Ndef = [.. new[] { new NdefUriRecord { Uri = "https://example.com/a" }, new NdefTextRecord { Text = "Hello" }, vCard, json }.Select(OnCard)];
+        var csv = new NdefRecord { TypeNameFormat = NdefRecord.TypeNameFormatType.Mime, Type = "text/csv"u8.ToArray(), Payload = "a,b"u8.ToArray() };
+        card.Ndef = [.. new[] { new NdefUriRecord { Uri = "https://example.com/a" }, new NdefTextRecord { Text = "Hello" }, vCard, json, csv }.Select(OnCard)];
         var devices = Monitor();
 
         var tag = Next(_reads);
@@ -179,9 +180,9 @@ public class NfcApiUfrTests : IDisposable
         Assert.Equal("04A1B2C3D4E5F6", tag.Uid);
         Assert.Equal(UidType.Double, tag.UidType);
         Assert.False(tag.IsLocked);
-        Assert.Equal(["https://example.com/a", "Hello", "BEGIN:VCARD\nFN:Ann\nEND:VCARD", "{\"a\":1}"], tag.NdefRecords.Select(Plain));
+        Assert.Equal(["https://example.com/a", "Hello", "BEGIN:VCARD\nFN:Ann\nEND:VCARD", "{\"a\":1}", "a,b"], tag.NdefRecords.Select(Plain));
         Assert.IsType<NdefVcardRecordBase>(tag.NdefRecords[2]);
-        Assert.Equal("application/json", Encoding.ASCII.GetString(tag.NdefRecords[3].Type));
+        Assert.Equal(["application/json", "text/csv"], tag.NdefRecords[3..].Select(r => Encoding.ASCII.GetString(r.Type)));
         Assert.False(_reads.TryTake(out _, TimeSpan.FromSeconds(1)));
 
         reader.Card = null;

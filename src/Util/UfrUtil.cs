@@ -126,8 +126,6 @@ namespace DRARONIX.Util {
         internal unsafe List<NdefRecord> GetRecords(NfcDeviceUfr device) {
 			Log.Trace("Get all Records begins");
 			List<NdefRecord> records = new();
-            byte[] type = new byte[256];    //to store the type
-            byte[] id = new byte[256];      //to store the id
             byte[] payload = new byte[1000];
 
             byte numberOfRecords = this.GetRecordCount(device);
@@ -135,6 +133,10 @@ namespace DRARONIX.Util {
             // Record indices on the card are 1-based. A read error stops the loop and returns the
             // records collected so far, not an exception.
             for (byte i = 1; i <= numberOfRecords; i++) {
+                // New for each record: a record keeps its id, and a shorter type leaves no bytes
+                // of the one before.
+                byte[] type = new byte[256];    //to store the type
+                byte[] id = new byte[256];      //to store the id
                 byte tnf_out;
                 uint payload_length_out;
                 DL_STATUS status;
