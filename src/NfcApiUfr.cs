@@ -311,8 +311,8 @@ public sealed class NfcApiUfr : INfcApi
         Log.Trace("Start Monitoring");
 
         // Every device must be an NfcDeviceUfr, or the cast throws. Devices are opened in order,
-        // and the first one that fails to open throws, leaving any earlier ones open and the
-        // worker not started.
+        // and the first one that fails to open throws, closing the earlier ones again, and the
+        // worker is not started.
         foreach (var device in devices.Cast<NfcDeviceUfr>())
         {
             var dlStatus = DL_STATUS.UNKNOWN_ERROR;
@@ -332,13 +332,15 @@ public sealed class NfcApiUfr : INfcApi
                 UIntPtr ufrHandle;
                 unsafe
                 {
-                    // The handle from this open is not stored on the device, so StopMonitoring
-                    // closes whatever Handle the device already holds.
+                    // The handle from this open is stored on the device, so polling and
+                    // StopMonitoring use this connection.
                     dlStatus = uFCoder.ReaderList_OpenByIndex(device.Index, &ufrHandle);
                 }
+                device.Handle = ufrHandle;
             }
             if (dlStatus != DL_STATUS.UFR_OK)
             {
+                _ufrUtil.CloseReader(devices.TakeWhile(d => d != device).ToList());
                 throw new NfcDeviceException("Cannot open the selected reader");
             }
             
@@ -377,10 +379,9 @@ public sealed class NfcApiUfr : INfcApi
         // before it stops.
         _isPolling = false;
         
-        if (!_monitoring.IsBusy)
+        if (_monitoring.IsBusy)
         {
-            // CancelAsync is only reached while the worker is idle, where it does nothing; the
-            // loop never reads CancellationPending, so _isPolling is what actually stops it.
+            // The loop never reads CancellationPending, so _isPolling is what actually stops it.
             _monitoring.CancelAsync();
         }
 
