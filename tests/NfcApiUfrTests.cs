@@ -294,9 +294,10 @@ public class NfcApiUfrTests : IDisposable
     }
 
     [Fact]
-    public void WriteTagWithPasswordProtectsAnNtag213()
+    public void WriteTagWithPasswordProtectsAnNtag213AndAFailedRemovalReachesTheCaller()
     {
-        var pages = Attach(DLOGIC_CARD_TYPE.DL_NTAG_213).Card!.Pages;
+        var reader = Attach(DLOGIC_CARD_TYPE.DL_NTAG_213);
+        var pages = reader.Card!.Pages;
         pages[0x29 * 4 + 3] = 0xFF;
         pages[0x2A * 4] = 0x80;
         var device = OpenFirst();
@@ -308,6 +309,9 @@ public class NfcApiUfrTests : IDisposable
         Assert.Equal(new byte[] { 0xA1, 0xB2, 0xC3, 0xD4 }, pages[(0x2B * 4)..(0x2B * 4 + 4)]);
         Assert.Equal(0x00, pages[0x29 * 4 + 3]);
         Assert.Equal(0x00, pages[0x2A * 4]);
+
+        reader.Card = null;
+        Assert.Throws<NfcWritingException>(() => _util.RemovePassword(tag, "A1B2C3D4"));
     }
 
     [Fact]

@@ -652,7 +652,7 @@ namespace DRARONIX.Util {
             //write password
             if (uFCoder.BlockWrite_PK(pw, adrPwd, 0x61, bufferAuthKey) != DL_STATUS.UFR_OK) {
                 Log.Error("status while removing the password not ok");
-                return;
+                throw new NfcWritingException("Status while removing the password not ok");
             }
 
 			switch (tagToRemoveLock.TagType.ChipName)
@@ -673,7 +673,7 @@ namespace DRARONIX.Util {
             if (uFCoder.BlockRead_PK(bufferPwdAdr, adrPwd, 0x61, bufferAuthKey) != DL_STATUS.UFR_OK) {
 
                 Log.Error("status error while reading password page address");
-                return;
+                throw new NfcWritingException("Status error while reading password page address");
             }
             // An AUTH0 value of 0xFF lies beyond the user memory, so no page is protected any
             // more.
@@ -682,7 +682,7 @@ namespace DRARONIX.Util {
             //write page_address in byte 3, the maximum value is 0xFF than becomes password protection disable
             if (uFCoder.BlockWrite_PK(bufferPwdAdr, adrPwd, 0x61, bufferAuthKey) != DL_STATUS.UFR_OK) {
                 Log.Error("status error while removing password page address");
-                return;
+                throw new NfcWritingException("Status error while removing password page address");
             }
 
 			switch (tagToRemoveLock.TagType.ChipName)
@@ -703,13 +703,13 @@ namespace DRARONIX.Util {
 			byte[] bufferAccessBytes = new byte[4];
 			if (uFCoder.BlockRead_PK(bufferAccessBytes, adrPwd, 0x61, bufferAuthKey) != DL_STATUS.UFR_OK) {
 				Log.Error("status error while reading password authentication level");
-				return;
+				throw new NfcWritingException("Status error while reading password authentication level");
 			}
 			bufferAccessBytes[0] = (byte)(PROTECTION_LEVEL) pLevel;
 			if (uFCoder.BlockWrite_PK(bufferAccessBytes, adrPwd, 0x61, bufferAuthKey) != DL_STATUS.UFR_OK) {
 				Log.Error("status error while removing password authentication level");
 				Log.Info ("Feature read-write protection experimental");
-				return;
+				throw new NfcWritingException("Status error while removing password authentication level");
 			}
 
             Log.Info("Password removed successfully");
