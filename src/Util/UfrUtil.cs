@@ -548,7 +548,11 @@ namespace DRARONIX.Util {
 
 			//read bytes (0byte AuthLim + 3bytes reserved for future use)
 			byte[] bufferPwdAdr = new byte[4];
-			uFCoder.BlockRead_PK (bufferPwdAdr, adrPwd, 0x60, authKey);
+			status = uFCoder.BlockRead_PK (bufferPwdAdr, adrPwd, 0x60, authKey);
+			if (status != DL_STATUS.UFR_OK) {
+				Log.Error("Status error while reading password page address");
+				throw new NfcWritingException("Status error while reading password page address: " + status.ToString());
+			}
 
 
 			// Byte 3 of the configuration page is AUTH0. Setting it to 0x00 protects the tag from
@@ -1030,7 +1034,7 @@ namespace DRARONIX.Util {
 				// prefix code, and 0x00 means no prefix.
 				byte[] header = new byte[] { 0x00, 0x00, 0xD1, 0x01, 0x00, 0x55, 0x00 };
 
-				if (plaintext.Contains("https://")) {
+				if (plaintext.StartsWith("https://", System.StringComparison.Ordinal)) {
 					Array.Copy(new byte[] { 0x00, 0x00, 209, 1, 0, 85, 04 }, header, 7);
 					plaintext = plaintext.Remove(0, 8);
 				}
