@@ -75,7 +75,7 @@ public sealed class NfcApiUfr : INfcApi
                 
                 // An 8-byte zeroed buffer for the serial description; the whole buffer is decoded,
                 // so a shorter serial keeps trailing zero characters in SerialNb.
-                var s = Enumerable.Repeat((byte)0, 8).ToArray();
+                var s = new byte[8];
                 status = uFCoder.ReaderList_GetSerialDescriptionByIndex(i, s);
                 
                 uint uiType;
@@ -174,11 +174,10 @@ public sealed class NfcApiUfr : INfcApi
         return readerList;
     }
     
-    public unsafe List<NfcDevice> GetReaders(bool nanoOnline)
+    public List<NfcDevice> GetReaders(bool nanoOnline)
     {
         Log.Debug("Loading available D-Logic-Readers");
 
-        uint emulatorType;
         var readerList = new List<NfcDevice>();
 
         Log.Trace("uFCoder open D-Logic devices");
@@ -187,7 +186,7 @@ public sealed class NfcApiUfr : INfcApi
         if (uFCoder.ReaderOpen() == DL_STATUS.UFR_OK)
         {
             Log.Debug("Open Reader successful");
-            readerList = AddDeviceToReaderList(readerList, &emulatorType);
+            readerList = AddDeviceToReaderList(readerList);
         }
         if (nanoOnline)
         {
@@ -203,8 +202,8 @@ public sealed class NfcApiUfr : INfcApi
                 var ufrStatus = DL_STATUS.UNKNOWN_ERROR;            // Transfer variable for UFR-Status
                 // ReaderOpenEx on a port with no reader may not return, so the call runs on its
                 // own task and the result is passed out through ufrStatus.
-                var task = Task.Run((() =>
-                    ufrStatus = uFCoder.ReaderOpenEx(2, port, 0, "UNIT_OPEN_RESET_DISABLE")));
+                var task = Task.Run(() =>
+                    ufrStatus = uFCoder.ReaderOpenEx(2, port, 0, "UNIT_OPEN_RESET_DISABLE"));
 
                 // A call that is still running after five seconds is abandoned, not cancelled, and
                 // the next port is tried; the search stops at the first port that opens with
@@ -219,7 +218,7 @@ public sealed class NfcApiUfr : INfcApi
                         // Nano Online by port later; it keeps its value until another search
                         // succeeds.
                         UfrNanoOnlinePort = port;
-                        readerList = AddDeviceToReaderList(readerList, &emulatorType);
+                        readerList = AddDeviceToReaderList(readerList);
                         break;
                     }
                     Log.Debug("Found something but not the correct device");
@@ -238,11 +237,9 @@ public sealed class NfcApiUfr : INfcApi
     }
 
 
-    private unsafe List<NfcDevice> AddDeviceToReaderList(List<NfcDevice> devices, uint* type)
+    private unsafe List<NfcDevice> AddDeviceToReaderList(List<NfcDevice> devices)
     {
-        // This casts the pointer address itself to uint, not the value it points at; GetReaderType
-        // overwrites uiTransfer, so the starting value is never read.
-        uint uiTransfer = (uint)type;
+        uint uiTransfer;
         var status = uFCoder.GetReaderType(&uiTransfer);
         if (status == DL_STATUS.UFR_OK)
         {

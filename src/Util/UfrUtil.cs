@@ -84,9 +84,9 @@ namespace DRARONIX.Util {
                     Log.Error("status while reading cardtype not ok");
                     break;
             }
-            // The cast of null to TagType is the signal ReadTag checks for both a failed status
-            // and DL_NO_CARD. DL_NO_CARD also clears LastUid, so the next card is treated as new.
-            return (TagType)null;
+            // null is the signal ReadTag checks for both a failed status and DL_NO_CARD.
+            // DL_NO_CARD also clears LastUid, so the next card is treated as new.
+            return null;
         }
 
         /// <summary>
@@ -346,7 +346,6 @@ namespace DRARONIX.Util {
                 isText = 2;
             }
 
-            mirrorPos = -1;
             // The UID placeholder is searched first, and its 14 zeros also appear inside the
             // combined UID and counter placeholder. So for "{uidxcnt}" the returned position is
             // that of the UID part, which is the same start.
@@ -452,10 +451,9 @@ namespace DRARONIX.Util {
 		/// <param name="tagToLock">the tag to lock</param>
 		public static void LockNTag(NfcDeviceUfr reader, TagUfr tagToLock) {
 			byte[] authKey = new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
-			byte[] buffer = new byte[16];
 			// Pages are written as 16-byte blocks, so bytes other than the lock bytes are zeroed
 			// in the block written to page 2.
-			buffer = Enumerable.Repeat((byte)0x00, 16).ToArray();
+			byte[] buffer = new byte[16];
 			buffer[2] = 0xFF;
 			buffer[3] = 0xFF;
 			DL_STATUS status = uFCoder.BlockWrite_PKM(reader.Handle, buffer, 0x02, 0x60, authKey);
@@ -468,10 +466,7 @@ namespace DRARONIX.Util {
 		}
 
 		internal void SetPassword (TagUfr tagToLock, string password, PROTECTION_LEVEL pLevel = PROTECTION_LEVEL.WRITE_PROTECTION){
-			byte[] passwordBytes = new byte[4];
-			passwordBytes = Enumerable.Repeat((byte)0x00, 4).ToArray();
-
-			passwordBytes = NdefUtil.HexTo32BitPassword(password);
+			byte[] passwordBytes = NdefUtil.HexTo32BitPassword(password);
 
 			SetPassword(tagToLock, passwordBytes, pLevel);
 
@@ -591,7 +586,7 @@ namespace DRARONIX.Util {
 			} 
 			// Byte 0 of the ACCESS page takes the protection level. The other three bytes keep the
 			// values read from the tag.
-			bufferAccessBytes[0] = (byte)(PROTECTION_LEVEL) pLevel;
+			bufferAccessBytes[0] = (byte)pLevel;
 			status = uFCoder.BlockWrite_PK(bufferAccessBytes, adrPwd, 0x60, authKey);
 			if (status != DL_STATUS.UFR_OK) {
 				Log.Error("Status error while removing password authentication level");
@@ -602,9 +597,7 @@ namespace DRARONIX.Util {
 		}
 
 		internal void RemovePassword (TagUfr tagToRemoveLock, string password, PROTECTION_LEVEL pLevel = PROTECTION_LEVEL.WRITE_PROTECTION){
-			byte[] passwordBytes = new byte[4];
-            passwordBytes = Enumerable.Repeat((byte)0x00, 4).ToArray();
-			passwordBytes = NdefUtil.HexTo32BitPassword(password);
+			byte[] passwordBytes = NdefUtil.HexTo32BitPassword(password);
 
 			RemovePassword(tagToRemoveLock, passwordBytes, pLevel);
 		}
@@ -709,7 +702,7 @@ namespace DRARONIX.Util {
 				Log.Error("status error while reading password authentication level");
 				throw new NfcWritingException("Status error while reading password authentication level");
 			}
-			bufferAccessBytes[0] = (byte)(PROTECTION_LEVEL) pLevel;
+			bufferAccessBytes[0] = (byte)pLevel;
 			if (uFCoder.BlockWrite_PK(bufferAccessBytes, adrPwd, 0x61, bufferAuthKey) != DL_STATUS.UFR_OK) {
 				Log.Error("status error while removing password authentication level");
 				Log.Info ("Feature read-write protection experimental");
@@ -1072,7 +1065,7 @@ namespace DRARONIX.Util {
 						// The placeholder length is rounded up to a multiple of 16 and then
 						// doubled for hex. For example, 9 characters become 16, and then 32.
 						byte mod = (byte)(numCharsUid % 16);        //check if the count of chars is multiple of 16
-						if (Convert.ToBoolean(numCharsUid % 16)) {
+						if (mod != 0) {
 							numCharsUidAndCounter += (byte)(16 - mod);   //ergänze auf volle 16
 						}
 						numCharsUidAndCounter *= 2; //mal 2, da hex-Zahlen
