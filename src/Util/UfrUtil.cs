@@ -341,9 +341,9 @@ namespace DRARONIX.Util {
             int mirrorPos;
             String url = GetPlaintextOfTypes(record);
             int uicCodeLength = GetUriIdentifierCode(url);
-            int isText = 0;
+            int textOffset = 0;
             if (record.TypeNameFormat == NdefRecord.TypeNameFormatType.NfcForumWellKnown && record.Type[0] == 0x54) {
-                isText = 2;
+                textOffset = 2;
             }
 
             // The UID placeholder is searched first, and its 14 zeros also appear inside the
@@ -351,17 +351,17 @@ namespace DRARONIX.Util {
             // that of the UID part, which is the same start.
             mirrorPos = url.IndexOf(UidMirror, System.StringComparison.Ordinal);
             if (mirrorPos != -1) {
-                mirrorPos = (mirrorPos - uicCodeLength) + isText;
+                mirrorPos = (mirrorPos - uicCodeLength) + textOffset;
                 return mirrorPos;
             }
             mirrorPos = url.IndexOf(CntMirror, System.StringComparison.Ordinal);
             if (mirrorPos != -1) {
-                mirrorPos = (mirrorPos - uicCodeLength) + isText;
+                mirrorPos = (mirrorPos - uicCodeLength) + textOffset;
                 return mirrorPos;
             }
             mirrorPos = url.IndexOf(UidXCntMirror, System.StringComparison.Ordinal);
             if (mirrorPos != -1) {
-                mirrorPos = (mirrorPos - uicCodeLength) + isText;
+                mirrorPos = (mirrorPos - uicCodeLength) + textOffset;
                 return mirrorPos;
             }
             return mirrorPos;
@@ -1240,14 +1240,14 @@ namespace DRARONIX.Util {
 		public void WriteWiFiTag(NfcDeviceUfr reader, TagUfr tagToWrite){
 			byte[] linArray = new byte[256];
 			Array.Copy(new byte[] { 0x00, 0x00, 0xD1, 0x01, 0x7A, 0x55, 0x00 }, linArray, 7);
-			byte[] test = Encoding.UTF8.GetBytes(GetPlaintextOfTypes(tagToWrite.NdefRecords[0]));
-			Array.Copy(test, 0, linArray, 7, test.Length);
+			byte[] dppUri = Encoding.UTF8.GetBytes(GetPlaintextOfTypes(tagToWrite.NdefRecords[0]));
+			Array.Copy(dppUri, 0, linArray, 7, dppUri.Length);
 			// The same length bytes as in WriteDnaTag: the message and the record payload length.
-			linArray[1] = (byte)(test.Length + 5);
-			linArray[4] = (byte)(test.Length + 1);
+			linArray[1] = (byte)(dppUri.Length + 5);
+			linArray[4] = (byte)(dppUri.Length + 1);
 
 			UInt16 numOfBytes = 0;
-			DL_STATUS status = uFCoder.LinearWrite_PK(reader.Handle, linArray, 0, (ushort)(test.Length + 7), ref numOfBytes, 0x80, KeysFromStringToByteArray(DefaultMasterKey));
+			DL_STATUS status = uFCoder.LinearWrite_PK(reader.Handle, linArray, 0, (ushort)(dppUri.Length + 7), ref numOfBytes, 0x80, KeysFromStringToByteArray(DefaultMasterKey));
 			if (status != DL_STATUS.UFR_OK) {
 				throw new NfcWritingException("Error while writing WiFi tag " + status.ToString());
 			}
@@ -1264,12 +1264,12 @@ namespace DRARONIX.Util {
 				return;
 			}
 
-            nuint numDevices;
+            nuint handle;
 			// Only opened devices are marked, and a device that fails to open keeps its previous
 			// Opened value.
 			foreach (NfcDeviceUfr device in devices.Cast<NfcDeviceUfr>())
 			{
-				if(uFCoder.ReaderList_OpenByIndex (device.Index, &numDevices) == DL_STATUS.UFR_OK)
+				if(uFCoder.ReaderList_OpenByIndex (device.Index, &handle) == DL_STATUS.UFR_OK)
 				{
 					device.Opened = true;
 				}
